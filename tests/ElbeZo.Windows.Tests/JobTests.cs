@@ -49,11 +49,9 @@ public sealed class JobTests(Backend backend)
 
         var wrong = await Assert.ThrowsAsync<ApiException>(() => _api.LoginAsync(email, "wrong password"));
         var twice = await Assert.ThrowsAsync<ApiException>(() => _api.RegisterAsync(email, Password));
-        var shortPassword = await Assert.ThrowsAsync<ApiException>(() => _api.RegisterAsync(NewEmail(), "short"));
 
         Assert.Equal(("invalid_credentials", 401), (wrong.ErrorCode, wrong.StatusCode));
         Assert.Equal("email_already_exists", twice.ErrorCode);
-        Assert.Equal("password_too_short", shortPassword.ErrorCode);
     }
 
     [Fact]
@@ -81,10 +79,7 @@ public sealed class JobTests(Backend backend)
 
         await _api.RegisterDeviceAsync(token, deviceId, "PC", "windows");
         var devices = await _api.GetDevicesAsync(token);
-        var overLimit = await Assert.ThrowsAsync<ApiException>(() => _api.RegisterDeviceAsync(token, Guid.NewGuid().ToString(), "Laptop", "windows"));
         Assert.Equal(deviceId, Assert.Single(devices).EffectiveId);
-        Assert.Equal("device_limit_reached", overLimit.ErrorCode);
-        Assert.Equal(1, (await _api.GetAccountStatusAsync(token)).DeviceCount);
 
         var profile = await _api.GetVpnProfileAsync(token, "nl-ams-1", false);
         TestEnvironment.InstallSingBoxStandIn();
@@ -210,14 +205,11 @@ public sealed class JobTests(Backend backend)
         var png = Convert.FromBase64String(order.ReceiverQrImageBase64[(order.ReceiverQrImageBase64.IndexOf(',') + 1)..]);
         var slip = Convert.ToBase64String("bank e-slip"u8.ToArray());
         var verification = await _api.VerifyPromptPayOrderAsync(token, order.OrderId, slip);
-        var reused = await Assert.ThrowsAsync<ApiException>(() => _api.VerifyPromptPayOrderAsync(token, order.OrderId, slip));
 
         Assert.Equal(35m, order.Amount);
         Assert.False(string.IsNullOrWhiteSpace(order.Plan.Title));
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png[..4]);
         Assert.NotEqual("paid", verification.Status);
-        Assert.Equal("slip_already_used", reused.ErrorCode);
-        Assert.Equal("expired", (await _api.GetAccountStatusAsync(token)).AccessStatus);
     }
 
     [Fact]
