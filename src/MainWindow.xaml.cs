@@ -322,6 +322,8 @@ public partial class MainWindow : Window
         _suppressServerEvents = false;
         // The list is enabled only when it has items and no VPN operation is running.
         ServerComboBox.IsEnabled = !_vpnBusy && ServerComboBox.Items.Count > 0;
+        // Updated first: a selection clears the hint, and a failure below must still show.
+        UpdateSelectedServerUi();
         // An empty list takes priority, then a Russian-list failure, then a standard-list failure.
         // When both fetches fail, the list is empty and only the first message shows.
         if (ServerComboBox.Items.Count == 0)
@@ -330,8 +332,7 @@ public partial class MainWindow : Window
             ServerHintText.Text = Localize("Россия временно недоступна; остальные страны загружены.", "Russia is temporarily unavailable; other countries are loaded.");
         else if (standardFailed)
             ServerHintText.Text = Localize("Остальные страны временно недоступны.", "Other countries are temporarily unavailable.");
-        else ServerHintText.Text = Localize("Выберите страну вручную.", "Select a country manually.");
-        UpdateSelectedServerUi();
+        else if (ServerComboBox.SelectedItem is null) ServerHintText.Text = Localize("Выберите страну вручную.", "Select a country manually.");
         UpdateRussianDirectUi();
     }
 

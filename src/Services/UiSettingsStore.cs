@@ -24,7 +24,8 @@ public sealed class UiSettingsStore
 
     private UiSettings LoadInitial()
     {
-        foreach (var path in new[] { _primaryPath, _fallbackPath, _legacyPath })
+        // A save that could not reach the primary file went to the fallback, so the newer of the two wins.
+        foreach (var path in new[] { _primaryPath, _fallbackPath }.OrderByDescending(File.GetLastWriteTimeUtc).Append(_legacyPath))
         {
             try
             {
