@@ -13,8 +13,7 @@ public partial class App : Application
     {
         // Passing true asks for initial ownership; only the instance that created the mutex gets
         // createdNew. The mutex is kept in a field so it stays alive for the whole process.
-        var first = new Mutex(true, SingleInstanceName, out var createdNew);
-        _singleInstance = first;
+        _singleInstance = new Mutex(true, SingleInstanceName, out var createdNew);
         // A second launch shuts down before any handler or window is set up, so it never writes to
         // the log.
         if (!createdNew)

@@ -408,11 +408,11 @@ public partial class MainWindow : Window
     {
         if (RussianDirectCheckBox is null) return;
         var isRussianServer = (ServerComboBox?.SelectedItem as ServerChoice)?.IsRussianAccess == true;
-        var save = _uiSettingsStore.LoadRussianSitesDirect();
+        var savedPreference = _uiSettingsStore.LoadRussianSitesDirect();
         _suppressRussianDirectEvents = true;
         // The stored preference is shown only for non-Russian servers. The checkbox is also locked
         // while a VPN operation is in progress.
-        RussianDirectCheckBox.IsChecked = isRussianServer ? false : save;
+        RussianDirectCheckBox.IsChecked = isRussianServer ? false : savedPreference;
         RussianDirectCheckBox.IsEnabled = !isRussianServer && !_vpnBusy;
         _suppressRussianDirectEvents = false;
         RussianDirectHintText.Text = isRussianServer
@@ -503,7 +503,7 @@ public partial class MainWindow : Window
             var result = await _updateService.CheckAsync(CurrentVersion, _language);
             if (!result.IsUpdateAvailable)
             {
-                ShowNotice(Localize("Обновления", "Updates"), Localize("Установлена актуальная версия 1.4.7.", "Version 1.4.7 is up to date."));
+                ShowNotice(Localize("Обновления", "Updates"), Localize($"Установлена актуальная версия {CurrentVersion}.", $"Version {CurrentVersion} is up to date."));
                 return;
             }
 
@@ -652,7 +652,7 @@ public partial class MainWindow : Window
     private void ApplyConnectedUi(string serverId, string? publicIp)
     {
         VpnButton.Content = Localize("ОТКЛЮЧИТЬ", "DISCONNECT");
-        VpnButton.Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#52E3A4"));
+        VpnButton.Background = (System.Windows.Media.Brush)FindResource("AccentBrush");
         VpnStatusText.Text = string.IsNullOrWhiteSpace(publicIp)
             ? Localize("Подключено", "Connected")
             : Localize("Подключено · IP " + publicIp, "Connected · IP " + publicIp);
@@ -715,7 +715,7 @@ public partial class MainWindow : Window
             ? $"Тариф: {planName} · устройств: {account.DeviceCount}/{account.Features.MaxDevices}"
             : $"Plan: {planName} · devices: {account.DeviceCount}/{account.Features.MaxDevices}";
         bool access = HasActiveAccess();
-        AccessDot.Fill = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(access ? "#52E3A4" : "#FF8A8A"));
+        AccessDot.Fill = (System.Windows.Media.Brush)FindResource(access ? "AccentBrush" : "DangerBrush");
         VpnButton.IsEnabled = access && !_vpnBusy;
     }
 
