@@ -1,7 +1,4 @@
 using System;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;

@@ -92,8 +92,8 @@ public partial class BypassWindow
 
             ApplyFilter();
             // Saving right after a reload rewrites the store with the selected catalog entries
-            // only. A stored path that is blank is skipped at line 165, so it is dropped from the
-            // store here.
+            // only. A stored path that is blank is skipped by the loop above, so it is dropped
+            // from the store here.
             Save();
         }
         finally
